@@ -10,7 +10,7 @@ namespace goNETNotify
     {
         // constants
         private const int cPARM_LENGTH_SMS = 8;
-        private const int cPARM_LENGTH_SMTP_FILE = 5;
+        private const int cPARM_LENGTH_SMTP_FILE = 6;
         private const int cPARM_LENGTH_SMTP_DIRECT = 12;
 
         private const int cERROR_OK = 0;
@@ -146,8 +146,23 @@ namespace goNETNotify
                strTo = args[1].ToString();
                strFrom = args[2].ToString();
 
+               // check for error file as this may fail (the last argument in both forms)
+               if (args[args.Length - 1].ToLower().ToString() != "none")
+               {
+                   mstrErrorFile = args[args.Length - 1].ToString().Trim();
+
+                   if (mstrErrorFile.Length > 0)
+                   {
+                       // clear the error file
+
+                       StreamWriter objWriter;
+                       objWriter = new StreamWriter(mstrErrorFile, false);
+                       objWriter.Close();
+                   }
+               }
+
                // if there is file present then get the fields from that file
-               if (args.Length == 5)
+               if (args.Length == cPARM_LENGTH_SMTP_FILE)
                 {
 
                     if (args[3].ToLower().ToString() != "file")
@@ -255,21 +270,6 @@ namespace goNETNotify
                 {
                     // command line based
                     // e-mail from the command line we will assume the text is all on one line. Input file allows seperate lines
-                    // check for error file as this may fail
-
-                    if (args[11].ToLower().ToString() != "none")
-                    {
-                        mstrErrorFile = args[11].ToString().Trim();
-
-                        if (mstrErrorFile.Length > 0)
-                        {
-                            // clear the error file
-
-                            StreamWriter objWriter;
-                            objWriter = new StreamWriter(mstrErrorFile, false);
-                            objWriter.Close();
-                        }
-                    }
 
                     // email type, subject, text, server, port, security, user, password, error
 
@@ -492,7 +492,7 @@ namespace goNETNotify
 "                   [Text]\n" +
 "                   [Server]\n" +
 "                   [Port No]\n" +
-"                   [Security type: SSL | SSL-CERT | TLS | TLS_CERT | NOSSL]\n" +
+"                   [Security type: SSL | SSL-CERT | TLS | TLS-CERT | NOSSL]\n" +
 "                   [User] | DEFAULT | NONE\n" +
 "                   [Password] | DEFAULT | NONE\n" +
 "                   [Error File] | NONE\n" +
@@ -512,7 +512,7 @@ namespace goNETNotify
 "                   [ATTACH: <FilenameN>]\n" +
 "                   [Server]\n" +
 "                   [Port No]\n" +
-"                   [Security type: SSL | SSL-CERT | TLS | TLS_CERT | NOSSL]\n" +
+"                   [Security type: SSL | SSL-CERT | TLS | TLS-CERT | NOSSL]\n" +
 "                   [User] | DEFAULT | NONE\n" +
 "                   [Password] | DEFAULT | NONE\n" +
 "                   [E-mail type: TEXT | HTML]\n" +
