@@ -18,7 +18,7 @@ namespace goNETNotify.Tests
         {
             strLink = Path.Combine(strDir, "ttyGSM0");
             strLog = Path.Combine(strDir, "sms.log");
-            objModem = clsRun.Host(() => File.Exists(strLink), "python3", clsRun.Stub("gsm-modem.py"), strLink, strLog);
+            objModem = clsRun.Host(() => File.Exists(strLink), "python3", Path.Combine(clsRun.strOutDir, "gsm-modem.py"), strLink, strLog);
         }
 
         public void Dispose()

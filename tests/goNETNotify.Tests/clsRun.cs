@@ -62,16 +62,5 @@ namespace goNETNotify.Tests
             return intPort;
         } // FreePort
 
-        // the repository's stubs/ folder
-        public static string Stub(string strName)
-        {
-            string strDir = strOutDir;
-            while (!File.Exists(Path.Combine(strDir, "stubs", strName)))
-            {
-                strDir = Path.GetDirectoryName(strDir.TrimEnd('/'));
-            }
-            return Path.Combine(strDir, "stubs", strName);
-        } // Stub
-
     } // clsRun
 } // namespace
