@@ -42,6 +42,12 @@ namespace goNETNotify.Tests
             return strPath;
         }
 
+        // an input file's lines after the attachments, up to the subject
+        private string ServerLines()
+        {
+            return "127.0.0.1\n" + intPort + "\nNOSSL\nNONE\nNONE\nTEXT\n";
+        }
+
         private string[] CommandLine(string strType, string strText, string strSecurity, string strErrorFile = "NONE")
         {
             return new[] { "EMAIL", "ops@example.com", "sentry@example.com", strType, "Disk alert", strText,
@@ -77,7 +83,7 @@ namespace goNETNotify.Tests
         {
             StartServer();
             string strAttachments = "ATTACH: " + WriteFile("disk.log", "C: 95%") + "\n" + "attach: " + WriteFile("cpu.log", "99%") + "\n";
-            string strInput = WriteFile("mail.txt", strAttachments + "127.0.0.1\n" + intPort + "\nNOSSL\nNONE\nNONE\nTEXT\n\n");
+            string strInput = WriteFile("mail.txt", strAttachments + ServerLines() + "\n");
             string strErrorFile = WriteFile("error.txt", "old error");
 
             Assert.Equal(0, clsRun.Program("EMAIL", "ops@example.com", "sentry@example.com", "FILE", strInput, strErrorFile).intExitCode);
@@ -90,7 +96,7 @@ namespace goNETNotify.Tests
 
             // at most 10 attachments: the eleventh is ignored, with a warning in the error file
             string strEleven = string.Concat(Enumerable.Range(0, 11).Select(i => "ATTACH: " + WriteFile("file" + i + ".log", "x") + "\n"));
-            File.WriteAllText(strInput, strEleven + "127.0.0.1\n" + intPort + "\nNOSSL\nNONE\nNONE\nTEXT\nDisk alert\nDisk C: is 95% full\n");
+            File.WriteAllText(strInput, strEleven + ServerLines() + "Disk alert\nDisk C: is 95% full\n");
             Assert.Equal(0, clsRun.Program("EMAIL", "ops@example.com", "sentry@example.com", "FILE", strInput, strErrorFile).intExitCode);
             Assert.Contains("The file  " + Path.Combine(strDir, "file10.log") + " will be ignored", File.ReadAllText(strErrorFile));
             strMail = Assert.Single(Mails(), strMail => strMail.Contains("name=file9.log"));
@@ -101,7 +107,7 @@ namespace goNETNotify.Tests
         public void FailuresGoToErrorFile()
         {
             // an attachment that does not exist: exit 97 (no server is needed for that)
-            string strInput = WriteFile("mail.txt", "ATTACH: " + Path.Combine(strDir, "missing.log") + "\n127.0.0.1\n" + intPort + "\nNOSSL\nNONE\nNONE\nTEXT\nDisk alert\nDisk C: is 95% full\n");
+            string strInput = WriteFile("mail.txt", "ATTACH: " + Path.Combine(strDir, "missing.log") + "\n" + ServerLines() + "Disk alert\nDisk C: is 95% full\n");
             string strErrorFile = Path.Combine(strDir, "error.txt");
             Assert.Equal(97, clsRun.Program("EMAIL", "ops@example.com", "sentry@example.com", "FILE", strInput, strErrorFile).intExitCode);
             Assert.Contains("Warning: Cannot attach file " + Path.Combine(strDir, "missing.log"), File.ReadAllText(strErrorFile));
