@@ -54,6 +54,11 @@ namespace goNETNotify.Tests
                            "127.0.0.1", intPort.ToString(), strSecurity, "NONE", "NONE", strErrorFile };
         }
 
+        private string[] FileForm(string strInput, string strErrorFile)
+        {
+            return new[] { "EMAIL", "ops@example.com", "sentry@example.com", "FILE", strInput, strErrorFile };
+        }
+
         [Fact]
         public void SendsTextAndHtmlFromCommandLine()
         {
@@ -86,7 +91,7 @@ namespace goNETNotify.Tests
             string strInput = WriteFile("mail.txt", strAttachments + ServerLines() + "\n");
             string strErrorFile = WriteFile("error.txt", "old error");
 
-            Assert.Equal(0, clsRun.Program("EMAIL", "ops@example.com", "sentry@example.com", "FILE", strInput, strErrorFile).intExitCode);
+            Assert.Equal(0, clsRun.Program(FileForm(strInput, strErrorFile)).intExitCode);
             Assert.Equal("", File.ReadAllText(strErrorFile));
             string strMail = Assert.Single(Mails());
             Assert.Contains("name=disk.log", strMail);
@@ -97,7 +102,7 @@ namespace goNETNotify.Tests
             // at most 10 attachments: the eleventh is ignored, with a warning in the error file
             string strEleven = string.Concat(Enumerable.Range(0, 11).Select(i => "ATTACH: " + WriteFile("file" + i + ".log", "x") + "\n"));
             File.WriteAllText(strInput, strEleven + ServerLines() + "Disk alert\nDisk C: is 95% full\n");
-            Assert.Equal(0, clsRun.Program("EMAIL", "ops@example.com", "sentry@example.com", "FILE", strInput, strErrorFile).intExitCode);
+            Assert.Equal(0, clsRun.Program(FileForm(strInput, strErrorFile)).intExitCode);
             Assert.Contains("The file  " + Path.Combine(strDir, "file10.log") + " will be ignored", File.ReadAllText(strErrorFile));
             strMail = Assert.Single(Mails(), strMail => strMail.Contains("name=file9.log"));
             Assert.DoesNotContain("name=file10.log", strMail);
@@ -109,7 +114,7 @@ namespace goNETNotify.Tests
             // an attachment that does not exist: exit 97 (no server is needed for that)
             string strInput = WriteFile("mail.txt", "ATTACH: " + Path.Combine(strDir, "missing.log") + "\n" + ServerLines() + "Disk alert\nDisk C: is 95% full\n");
             string strErrorFile = Path.Combine(strDir, "error.txt");
-            Assert.Equal(97, clsRun.Program("EMAIL", "ops@example.com", "sentry@example.com", "FILE", strInput, strErrorFile).intExitCode);
+            Assert.Equal(97, clsRun.Program(FileForm(strInput, strErrorFile)).intExitCode);
             Assert.Contains("Warning: Cannot attach file " + Path.Combine(strDir, "missing.log"), File.ReadAllText(strErrorFile));
 
             // no server on the port: exit 99
