@@ -7,7 +7,7 @@ public class clsSMS
     public AutoResetEvent evtReceivedData;
     private static AutoResetEvent evtReadyToRead = new AutoResetEvent(false);
 
-    public SerialPort OpenPort(string strobjPortName, int intBaudRate, int intTimeout)
+    public SerialPort OpenPort(string strPortName, int intBaudRate, int intTimeout)
     {
         evtReceivedData = new AutoResetEvent(false);
 
@@ -15,7 +15,7 @@ public class clsSMS
 
         // setup the SMS modem port
         // access it using the COM name
-        objPort.PortName = strobjPortName;
+        objPort.PortName = strPortName;
 
         // baud rate - communication speed of the physical serial port
         // this is not the same as throughput which is specific to the GSM module
@@ -183,9 +183,7 @@ public class clsSMS
             }
             else if (strTempResult.Contains("ERROR"))
             {
-                string strErrorMsg;
-                strErrorMsg = strTempResult;
-                strTempResult = "SMS error. The following error occured while sending the message: " + strErrorMsg.Trim();
+                strTempResult = "SMS error. The following error occured while sending the message: " + strTempResult.Trim();
                 blnSendOK = false;
             }
 
