@@ -27,7 +27,7 @@ namespace goNETNotify
         static void Main(string[] args)
         {
 
-            bool mblnIsSMS = false;
+            bool blnIsSMS = false;
             int intErrCode = 0;
 
             Console.WriteLine("Sentry-go Net-Notify Utility, v1.0");
@@ -75,7 +75,7 @@ namespace goNETNotify
                 // modified goNETNotify v6.4 - check for SMS or SMTP
                 else if (args[0].ToLower() == "sms")
                 {
-                    mblnIsSMS = true;
+                    blnIsSMS = true;
                     if (args.Length != cPARM_LENGTH_SMS)
                     {
                         DisplayHelp();
@@ -105,7 +105,7 @@ namespace goNETNotify
 
             // process the input
 
-            if (mblnIsSMS)
+            if (blnIsSMS)
             {
                 intErrCode = ProcessSMSRequest(args);
             }
@@ -125,7 +125,7 @@ namespace goNETNotify
         private static int ProcessSMTPRequest(string[] args)
         {
             // local vars
-            string mstrErrorFile = "";
+            string strErrorFile = "";
             string[] strAttachment = new string[10];
             string strTo = "";
             string strFrom = "";
@@ -149,14 +149,14 @@ namespace goNETNotify
                // check for error file as this may fail (the last argument in both forms)
                if (args[args.Length - 1].ToLower().ToString() != "none")
                {
-                   mstrErrorFile = args[args.Length - 1].ToString().Trim();
+                   strErrorFile = args[args.Length - 1].ToString().Trim();
 
-                   if (mstrErrorFile.Length > 0)
+                   if (strErrorFile.Length > 0)
                    {
                        // clear the error file
 
                        StreamWriter objWriter;
-                       objWriter = new StreamWriter(mstrErrorFile, false);
+                       objWriter = new StreamWriter(strErrorFile, false);
                        objWriter.Close();
                    }
                }
@@ -197,10 +197,10 @@ namespace goNETNotify
                         if (intNumberAttachments >= 10)
                         {
                             Console.WriteLine("Warning: No. attachments exceeds 10. The file " + strLine.Substring(7) + " will be ignored");
-                            if (mstrErrorFile.Length > 0)
+                            if (strErrorFile.Length > 0)
                             {
                                 StreamWriter objWriter;
-                                objWriter = new StreamWriter(mstrErrorFile, true);
+                                objWriter = new StreamWriter(strErrorFile, true);
                                 objWriter.WriteLine("Warning: No. attachments exceeds 10. The file " + strLine.Substring(7) + " will be ignored");
                                 objWriter.Close();
                             }
@@ -292,7 +292,7 @@ namespace goNETNotify
             catch (Exception ex)
             {
                 DisplayHelp();
-                WriteOutError(mstrErrorFile, "Error processing SMTP request.", ex);
+                WriteOutError(strErrorFile, "Error processing SMTP request.", ex);
                 return cERROR_PARAM;
             }
 
@@ -319,7 +319,7 @@ namespace goNETNotify
             catch (Exception ex)
             {
                 DisplayHelp();
-                WriteOutError(mstrErrorFile, "Warning: Cannot attach file " + strAttachment[i].ToString() + ". The file will be ignored.", ex);
+                WriteOutError(strErrorFile, "Warning: Cannot attach file " + strAttachment[i].ToString() + ". The file will be ignored.", ex);
                 return cERROR_ATTACH;
             }
 
@@ -331,7 +331,7 @@ namespace goNETNotify
             catch (Exception ex)
             {
                 DisplayHelp();
-                WriteOutError(mstrErrorFile, "Error sending e-mail.", ex);
+                WriteOutError(strErrorFile, "Error sending e-mail.", ex);
                 Console.WriteLine(ex.Message);
                 return cERROR_SEND;
             }
@@ -344,8 +344,8 @@ namespace goNETNotify
         private static int ProcessSMSRequest(string[] args)
         {
             SerialPort objSP;
-            string mstrErrorFile = "";
-            bool mblnEmailLimitTo140 = true;
+            string strErrorFile = "";
+            bool blnLimitTo140 = true;
             int intTimeout = 0;
             int intBaudRate = 0;
 
@@ -356,13 +356,13 @@ namespace goNETNotify
 
                 if (args[7].ToLower().ToString() != "none")
                 {
-                    mstrErrorFile = args[7].ToString();
-                    if (mstrErrorFile.Length > 0)
+                    strErrorFile = args[7].ToString();
+                    if (strErrorFile.Length > 0)
                     {
                         // clear the error file
 
                         StreamWriter objWriter;
-                        objWriter = new StreamWriter(mstrErrorFile, false);
+                        objWriter = new StreamWriter(strErrorFile, false);
                         objWriter.Close();
                     }
                 }
@@ -405,7 +405,7 @@ namespace goNETNotify
 
                 if (args[5].ToString().ToLower() == "ignorelimitto140")
                 {
-                    mblnEmailLimitTo140 = false;
+                    blnLimitTo140 = false;
                 }
 
                 objSP = objSMS.OpenPort(args[1].ToString(), intBaudRate, intTimeout);
@@ -447,7 +447,7 @@ namespace goNETNotify
                         objSMS.SendTextMessage(objSP, args[1].ToString(), intTimeout, args[2].ToString(), strMessageToSend, true);
                         intPosInArray = (intPosInArray + 140);
 
-                    } while (mblnEmailLimitTo140 == false);
+                    } while (blnLimitTo140 == false);
 
                 }
 
@@ -459,7 +459,7 @@ namespace goNETNotify
             catch (Exception ex)
             {
                 DisplayHelp();
-                WriteOutError(mstrErrorFile, "Error processing SMS.", ex);
+                WriteOutError(strErrorFile, "Error processing SMS.", ex);
                 Console.WriteLine(ex.Message);
                 return cERROR_SEND;
             }
