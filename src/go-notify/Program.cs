@@ -134,7 +134,7 @@ namespace goNETNotify
             string strServer = "";
             string strUser = "";
             string strPassword = "";
-            string strSSLYesNo = "";
+            string strSecurityType = "";
             string strEmailType = "";
             int intPort;
             int intNumberAttachments = 0;
@@ -222,11 +222,11 @@ namespace goNETNotify
                     strLine = strLine.Trim();
                     intPort = int.Parse(strLine);
 
-                    // security type: SSL | SSL_Cert | TLS | TLS_Cert | NOSSL
+                    // security type: SSL | SSL-CERT | TLS | TLS-CERT | NOSSL
                     strLine = objReader.ReadLine();
                     strLine = strLine.Trim();
 
-                    strSSLYesNo = strLine;
+                    strSecurityType = strLine;
 
                     // user | DEFAULT | NONE
                     strLine = objReader.ReadLine();
@@ -278,7 +278,7 @@ namespace goNETNotify
                     strMessage = args[5].ToString();
                     strServer = args[6].ToString();
                     intPort = int.Parse(args[7].ToString());
-                    strSSLYesNo = args[8].ToString();
+                    strSecurityType = args[8].ToString();
                     strUser = args[9].ToString();
                     strPassword = args[10].ToString();
 
@@ -326,7 +326,7 @@ namespace goNETNotify
             // send the email
             try
             {
-                SMTP.SendEmail(MailMsg, strServer, intPort, strUser, strPassword, strSSLYesNo, true);
+                SMTP.SendEmail(MailMsg, strServer, intPort, strUser, strPassword, strSecurityType, true);
             }
             catch (Exception ex)
             {
