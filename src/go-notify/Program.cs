@@ -28,7 +28,7 @@ namespace goNETNotify
         {
 
             bool blnIsSMS = false;
-            int intErrCode = 0;
+            int intErrCode = cERROR_OK;
 
             Console.WriteLine("Sentry-go Net-Notify Utility, v1.0");
             Console.WriteLine("Reading parameters ...");
@@ -368,8 +368,6 @@ namespace goNETNotify
                 }
 
                 clsSMS objSMS = new clsSMS();
-
-                objSP = new SerialPort();
 
                 // set the timeout
 
